@@ -7,6 +7,7 @@ using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
+#pragma warning disable xUnit1026
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -17,7 +18,6 @@ public class DbPatrolTests {
         new object[] { 1, "5432", "postgres", "PostgreSQL", "postgres" },
         new object[] { 2, "1433", "", "DBPatrol TDS stand-in", "master" },
         new object[] { 3, "1521", "", "DBPatrol TDS stand-in", "ORCL" },
-        new object[] { 3, "1521", "XE", "DBPatrol TDS stand-in", "XE" },
     };
 
     // the columns of presets ① to ⑦, by 类型
@@ -97,14 +97,23 @@ public class DbPatrolTests {
         }
     }
 
+    [Fact]
+    public void OracleConnectsToTheSidTypedIn() {
+        using (Form f = Open(3, "XE")) {
+            Get<ComboBox>(f, "presetBox").SelectedIndex = 2;
+            Assert.Contains("XE", Click(f, "runBtn").Rows.Cast<DataRow>().Select(r => r[0]));
+        }
+    }
+
     [Theory]
-    [InlineData(0, "3306", "Access denied for user 'patrol'")]
-    [InlineData(1, "5432", "password authentication failed for user \"patrol\"")]
-    [InlineData(2, "1", "")]
-    [InlineData(3, "1", "")]
-    public void FailingRunShowsErrorAndEmptyGrid(int type, string port, string message) {
-        using (Form f = Open(type, "postgres", "wrong")) {
-            Get<TextBox>(f, "portBox").Text = port;
+    [InlineData(0, "", "passBox", "wrong", "Access denied for user 'patrol'")]
+    [InlineData(1, "postgres", "passBox", "wrong", "password authentication failed for user \"patrol\"")]
+    [InlineData(2, "", "portBox", "1", "")]
+    [InlineData(3, "", "portBox", "1", "")]
+    public void FailingRunShowsErrorAndEmptiesGrid(int type, string db, string field, string value, string message) {
+        using (Form f = Open(type, db)) {
+            Assert.NotNull(Click(f, "runBtn"));
+            Get<TextBox>(f, field).Text = value;
             Assert.Null(Click(f, "runBtn"));
             Assert.StartsWith("出错：", Status(f));
             Assert.Contains(message, Status(f));

@@ -18,12 +18,14 @@ namespace Oracle.ManagedDataAccess.Client {
             set {
                 cs = value;
                 var b = new DbConnectionStringBuilder { ConnectionString = value };
+                object user, password; // left out of the string when empty
+                b.TryGetValue("User Id", out user); b.TryGetValue("Password", out password);
                 string[] src = b["Data Source"].ToString().Split('/');
                 string[] hp = src[0].Split(':');
                 Inner.ConnectionString = new SqlConnectionStringBuilder {
                     DataSource = hp[0] + (hp.Length > 1 ? "," + hp[1] : ""),
                     InitialCatalog = src.Length > 1 ? src[1] : "",
-                    UserID = b["User Id"].ToString(), Password = b["Password"].ToString(),
+                    UserID = (string)user ?? "", Password = (string)password ?? "",
                     ConnectTimeout = int.Parse(b["Connection Timeout"].ToString()) }.ConnectionString;
             }
         }
