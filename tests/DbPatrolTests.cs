@@ -36,12 +36,12 @@ public class DbPatrolTests {
         return (T)f.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
     }
 
-    static Form Open(int type, string db, string pass = "patrol") {
+    static Form Open(int type, string db) {
         var f = (Form)Activator.CreateInstance(Type.GetType("DbPatrol, DbPatrol"));
         f.Show();
         Get<ComboBox>(f, "typeBox").SelectedIndex = type;
         Get<TextBox>(f, "userBox").Text = "patrol";
-        Get<TextBox>(f, "passBox").Text = pass;
+        Get<TextBox>(f, "passBox").Text = "patrol";
         Get<TextBox>(f, "dbBox").Text = db;
         return f;
     }
