@@ -136,7 +136,7 @@ static class TdsServer {
         string q = sql.ToLowerInvariant();
         List<Session> all;
         lock (sessions) all = sessions.OrderBy(x => x.Id).ToList();
-        var dbs = all.Select(x => x.Database).Distinct().Select(d => new object[] { d, 0 });
+        var dbs = all.Select(x => x.Database).Distinct();
         var none = new object[0][];
         string[] cols;
         IEnumerable<object[]> rows;
@@ -149,8 +149,8 @@ static class TdsServer {
         else if (q.Contains("@@version")) { cols = new[] { "version" }; rows = new[] { new object[] { Version } }; }
         else if (q.Contains("v$version")) { cols = new[] { "banner" }; rows = new[] { new object[] { Version } }; }
         else if (q.Contains("sys.dm_exec_connections")) { cols = new[] { "connections" }; rows = new[] { new object[] { all.Count } }; }
-        else if (q.Contains("sys.master_files")) { cols = new[] { "db", "size_mb" }; rows = dbs.Select(r => new object[] { r[0], "0" }); }
-        else if (q.Contains("dba_data_files")) { cols = new[] { "tblsp", "size_mb" }; rows = dbs; }
+        else if (q.Contains("sys.master_files")) { cols = new[] { "db", "size_mb" }; rows = dbs.Select(d => new object[] { d, "0" }); }
+        else if (q.Contains("dba_data_files")) { cols = new[] { "tblsp", "size_mb" }; rows = dbs.Select(d => new object[] { d, 0 }); }
         else if (q.Contains("sys.dm_exec_sessions")) {
             cols = new[] { "session_id", "login_name", "status", "host_name" };
             rows = all.Select(x => new object[] { x.Id, x.Login, x == me ? "running" : "sleeping", x.Host });
