@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Data.Common;
+using System.Data.SqlClient;
 using System.Drawing;
 using System.IO;
 using System.Text;
@@ -196,7 +197,7 @@ class DbPatrol : Form {
         string cs = ConnString();
         if (t == 0) return new MySqlConnection(cs);
         if (t == 1) return new NpgsqlConnection(cs);
-        if (t == 2) return new System.Data.SqlClient.SqlConnection(cs);
+        if (t == 2) return new SqlConnection(cs);
         return new OracleConnection(cs);
     }
 
@@ -204,7 +205,7 @@ class DbPatrol : Form {
         int t = typeBox.SelectedIndex;
         if (t == 0) return new MySqlDataAdapter((MySqlCommand)cmd);
         if (t == 1) return new NpgsqlDataAdapter((NpgsqlCommand)cmd);
-        if (t == 2) return new System.Data.SqlClient.SqlDataAdapter((System.Data.SqlClient.SqlCommand)cmd);
+        if (t == 2) return new SqlDataAdapter((SqlCommand)cmd);
         return new OracleDataAdapter((OracleCommand)cmd);
     }
 
